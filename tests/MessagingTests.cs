@@ -33,11 +33,11 @@ namespace App.Messaging
             Logger.Enabled = true;
             Logger.SetLevel(LogLevel.Warn);
             Thread.Sleep(200);
-            Logger.Error("shown");
+            Logger.Warn("shown");
             Logger.Info("hidden");
             Logger.Enabled = false;
             Logger.Fatal("off");
-            var match = Regex.Match(output.ToString(), @"^\[([\d.]+)s\] Error: shown\s*$");
+            var match = Regex.Match(output.ToString(), @"^\[([\d.]+)s\] Warn: shown\s*$");
             Assert.True(match.Success, output.ToString());
             Assert.InRange(double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture), 0.2, 10);
         }
